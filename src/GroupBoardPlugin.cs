@@ -440,7 +440,7 @@ namespace GroupBoard
                         // apply, the copy replaces the list until the owner's result reaches the
                         // ZDO.
                         var copy = Parse(Serialize(_tasks));
-                        if (BoardOps.ApplyTo(copy, op) == BoardOps.Result.Ok) _tasks = copy;
+                        if (BoardOps.ApplyTo(copy, op) == BoardOps.Result.Done) _tasks = copy;
                     }
                 }
                 return true;
@@ -468,11 +468,11 @@ namespace GroupBoard
             Sent s;
             // Results for ids this game did not send, or that are already settled, are ignored.
             if (!_sent.TryGetValue(opId ?? "", out s)) return;
-            if (result == BoardOps.Result.Ok || result == BoardOps.Result.NoChange)
+            if (result == BoardOps.Result.Done || result == BoardOps.Result.NoChange)
             {
                 _sent.Remove(opId);
                 // NoChange means the owner did not apply this change, so anything shown for it
-                // here is dropped in favour of the board's values. Ok keeps the shown state until
+                // here is dropped in favour of the board's values. Done keeps the shown state until
                 // the board catches up.
                 if (result == BoardOps.Result.NoChange) Forget(s);
                 // Answered by another game: another player owned the board.
