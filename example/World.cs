@@ -43,9 +43,9 @@ namespace GroupBoard.Example
             ObjectDB.instance = new ObjectDB();
             foreach (string item in new[] { "Wood", "Coal", "Stone", "FineWood" })
                 ObjectDB.instance.m_items.Add(Prefab(item, typeof(ItemDrop)));
-            // The game's sign: its text on a widget 180 by 120 across the front.
+            // The game's sign: its text on a widget 260 by 120 across the front.
             GameObject sign = Prefab("sign", typeof(ZNetView), typeof(Sign), typeof(TextMeshProUGUI), typeof(WearNTear), typeof(Piece));
-            ((RectTransform)sign.transform).rect = new Rect(-90, -60, 180, 120);
+            ((RectTransform)sign.transform).rect = new Rect(-130, -60, 260, 120);
             sign.GetComponent<Sign>().m_textWidget = sign.GetComponent<TextMeshProUGUI>();
             sign.GetComponent<Piece>().m_name = "Sign";
             ZNetScene.instance = new ZNetScene();
@@ -91,8 +91,8 @@ namespace GroupBoard.Example
             }
         }
 
-        /// <summary>The sign in front of the player: the nearest within reach.</summary>
-        public Sign Target => Signs.Where(s => s.GetComponent<ZNetView>().IsValid())
+        /// <summary>The sign in front of the player: the nearest within reach, the newest of equals.</summary>
+        public Sign Target => Signs.AsEnumerable().Reverse().Where(s => s.GetComponent<ZNetView>().IsValid())
             .Select(s => (s, d: Vector3.Distance(s.transform.position, Player.transform.position)))
             .Where(x => x.d <= 3f).OrderBy(x => x.d).Select(x => x.s).FirstOrDefault();
 
@@ -100,12 +100,12 @@ namespace GroupBoard.Example
         public string Do(string line)
         {
             _said = new StringBuilder();
-            string[] w = line.Trim().Split(new[] { ' ' }, 2);
-            string rest = w.Length > 1 ? w[1].Trim() : "";
+            string[] w = line.TrimStart().TrimEnd('\r', '\n').Split(new[] { ' ' }, 2);
+            string rest = w.Length > 1 ? w[1] : "";
             string title = Engine.Drawn.FirstOrDefault();
             try { Act(w[0], rest); }
             catch (Exception e) { Say("Can't: " + e.Message); }
-            for (int i = 0; i < 5; i++) Frame();
+            for (int i = 0; i < 10; i++) Frame();
             string now = Engine.Drawn.FirstOrDefault();
             if (now != title) Say(now == null ? "The window closes." : "The window opens: " + now);
             string said = _said.ToString();
@@ -113,9 +113,10 @@ namespace GroupBoard.Example
             return said;
         }
 
-        private void Act(string verb, string rest)
+        private void Act(string verb, string typed)
         {
             Sign target = Target;
+            string rest = typed.Trim();
             switch (verb)
             {
                 case "hammer":
@@ -151,7 +152,7 @@ namespace GroupBoard.Example
                     TextInput.instance.Close(rest.Length > 0 ? rest : null);
                     break;
                 case "type":
-                    foreach (char c in rest) Engine.Input.Add(Event.Char(c));
+                    foreach (char c in typed) Engine.Input.Add(Event.Char(c));
                     break;
                 case "key":
                     Engine.Input.Add(Event.Key((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)));

@@ -8,7 +8,6 @@ public static class StandIns
         UnityEngine.Engine.Reset();
         Jotunn.Managers.PrefabManager.Reset();
         Jotunn.Managers.PieceManager.Reset();
-        Jotunn.Managers.SynchronizationManager.Reset();
         BepInEx.Logging.Logger.Listeners.Clear();
         ZNet.instance = null;
         ZNetScene.instance = null;

@@ -33,33 +33,40 @@ public class ZDO
     }
 }
 
-/// <summary>A package of values in a binary encoding.</summary>
+/// <summary>A package of values in a binary encoding: written at its end, read from its start.</summary>
 public class ZPackage
 {
-    private readonly MemoryStream _stream;
+    private readonly MemoryStream _stream = new MemoryStream();
     private readonly BinaryWriter _writer;
     private readonly BinaryReader _reader;
+    private long _read;
 
     public ZPackage() : this(new byte[0]) { }
 
     public ZPackage(byte[] data)
     {
-        _stream = new MemoryStream();
         _stream.Write(data, 0, data.Length);
-        _stream.Position = 0;
         _writer = new BinaryWriter(_stream);
         _reader = new BinaryReader(_stream);
     }
 
     public byte[] GetArray() => _stream.ToArray();
-    public void Write(int v) => _writer.Write(v);
-    public void Write(string v) => _writer.Write(v);
-    public void Write(bool v) => _writer.Write(v);
-    public void Write(float v) => _writer.Write(v);
-    public int ReadInt() => _reader.ReadInt32();
-    public string ReadString() => _reader.ReadString();
-    public bool ReadBool() => _reader.ReadBoolean();
-    public float ReadSingle() => _reader.ReadSingle();
+    public void Write(int v) { _stream.Position = _stream.Length; _writer.Write(v); }
+    public void Write(string v) { _stream.Position = _stream.Length; _writer.Write(v); }
+    public void Write(bool v) { _stream.Position = _stream.Length; _writer.Write(v); }
+    public void Write(float v) { _stream.Position = _stream.Length; _writer.Write(v); }
+    public int ReadInt() => Read(_reader.ReadInt32);
+    public string ReadString() => Read(_reader.ReadString);
+    public bool ReadBool() => Read(_reader.ReadBoolean);
+    public float ReadSingle() => Read(_reader.ReadSingle);
+
+    private T Read<T>(Func<T> read)
+    {
+        _stream.Position = _read;
+        T value = read();
+        _read = _stream.Position;
+        return value;
+    }
 }
 
 public class ZNetView : MonoBehaviour

@@ -139,9 +139,8 @@ namespace Jotunn.Managers
 
     public static class SynchronizationManager
     {
-        /// <summary>Raised when the server's settings have reached this game.</summary>
+#pragma warning disable CS0067 // raised by the server's settings reaching this game, which no game here does
         public static event EventHandler OnConfigurationSynchronized;
-
-        internal static void Reset() { OnConfigurationSynchronized = null; }
+#pragma warning restore CS0067
     }
 }

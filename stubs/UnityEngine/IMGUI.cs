@@ -186,6 +186,8 @@ namespace UnityEngine
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
         {
             string name = GUI.s_nextName;
+            // A click on a text box ("box") gives it the keyboard.
+            if (GUI.Hit("box")) GUI.s_focus = name;
             text = GUI.Edit(name, text, maxLength);
             GUI.Draw("{" + text + (name != null && name == GUI.s_focus ? "_" : "") + "}");
             return text;
