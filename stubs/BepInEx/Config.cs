@@ -15,13 +15,12 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
+        /// <summary>The tags are for a settings editor; none reads them here.</summary>
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
     }
 

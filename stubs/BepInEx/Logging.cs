@@ -6,8 +6,7 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     public interface ILogSource { string SourceName { get; } }
 

@@ -24,7 +24,7 @@ public class ItemDrop : MonoBehaviour { }
 
 public class Piece : MonoBehaviour
 {
-    public string m_name, m_description;
+    public string m_name;
     public Sprite m_icon;
     public Requirement[] m_resources = new Requirement[0];
 
@@ -47,18 +47,17 @@ public class WearNTear : MonoBehaviour
     private void SetupColliders() { m_colliderSize = transform.localScale; }
 }
 
-/// <summary>A ward: inside its radius, only permitted players may build or change things.</summary>
+/// <summary>Someone else's ward: inside its radius, this player may not build or change things.</summary>
 public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> s_all = new List<PrivateArea>();
     public float m_radius = 10f;
-    public bool m_permitted;
 
     private void Awake() { s_all.Add(this); }
     private void OnDestroy() { s_all.Remove(this); }
 
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) =>
-        !s_all.Any(a => !a.m_permitted && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius);
+        !s_all.Any(a => Vector3.Distance(a.transform.position, point) <= a.m_radius + radius);
 }
 
 public class Character : MonoBehaviour
@@ -80,7 +79,7 @@ public class Player : Character
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     /// <summary>Every message shown, in order.</summary>
     public readonly List<string> m_shown = new List<string>();

@@ -17,19 +17,13 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness)
-        {
-            EnforceModOnClients = level;
-            EnforceSameVersion = strictness;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { }
     }
 }
 
@@ -73,7 +67,6 @@ namespace Jotunn.Entities
             Piece = prefab.GetComponent<Piece>();
             Config = config;
             Piece.m_name = config.Name;
-            Piece.m_description = config.Description;
             Piece.m_icon = config.Icon;
         }
     }

@@ -14,13 +14,8 @@ namespace UnityEngine
         public string name;
         public HideFlags hideFlags;
 
-        /// <summary>A GameObject is copied with its components' fields (references to its own
-        /// components and itself point at the copy's); anything else field by field.</summary>
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)go.Clone(go.activeSelf);
-            return (T)original.MemberwiseClone();
-        }
+        /// <summary>A copy, field by field.</summary>
+        public static T Instantiate<T>(T original) where T : Object => (T)original.MemberwiseClone();
 
         /// <summary>Places a copy of a prefab in the world: it wakes.</summary>
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
@@ -83,6 +78,8 @@ namespace UnityEngine
             foreach (Component c in m_components.ToList()) Engine.Call(c, "Awake");
         }
 
+        /// <summary>A copy with its components' fields; references to the object itself and its
+        /// own components point at the copy's.</summary>
         internal GameObject Clone(bool active)
         {
             GameObject copy = new GameObject(name);
@@ -117,9 +114,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool m_started;
     }
