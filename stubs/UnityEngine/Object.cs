@@ -143,10 +143,10 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.time += FrameTime;
-            List<MonoBehaviour> all = Behaviours();
-            foreach (MonoBehaviour b in all)
+            foreach (MonoBehaviour b in Behaviours())
                 if (!b.m_started && !b.gameObject.m_destroyed) { b.m_started = true; Call(b, "Start"); }
-            foreach (MonoBehaviour b in Behaviours()) if (b.m_started) Call(b, "Update");
+            foreach (MonoBehaviour b in Behaviours())
+                if (b.m_started && !b.gameObject.m_destroyed) Call(b, "Update");
             // One pass for each input event, then the repaint pass, which is what shows.
             var events = Input.ToList();
             Input.Clear();
