@@ -109,6 +109,12 @@ namespace GroupBoard.Tests
             w.Do("slide 0.7");
             w.Do("click -");
             Assert.Equal(0.7f, w.Zdo().GetFloat(BoardPiece.KeyText), 3);
+            // With more tasks than fit, the face's letters follow the text size.
+            w.Zdo().Set(GroupBoardPlugin.ZdoKey, string.Join("\n", Enumerable.Range(1, 30).Select(i => $"t{i}\t0\tAl\t\tTask {i}")));
+            w.Do("wait 1");
+            float small = w.Target.m_textWidget.fontSize;
+            w.Do("slide 2");
+            Assert.True(w.Target.m_textWidget.fontSize > small * 1.5f);
         }
 
         [Fact]
