@@ -108,7 +108,7 @@ namespace BepInEx.Configuration
         /// <summary>Values read from the file that no entry has been bound to.</summary>
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string path, bool saveOnInit)
+        public ConfigFile(string path)
         {
             _path = path;
             if (File.Exists(path))
@@ -125,7 +125,6 @@ namespace BepInEx.Configuration
                     }
                 }
             }
-            if (saveOnInit) Save();
         }
 
         /// <summary>An entry by its section and key, as a settings editor finds it.</summary>
@@ -134,7 +133,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)
         {
             var def = new ConfigDefinition(section, key);
-            if (_entries.TryGetValue(def, out ConfigEntryBase old)) return (ConfigEntry<T>)old;
             var entry = new ConfigEntry<T>(this, def, defaultValue, description);
             _entries[def] = entry;
             if (OrphanedEntries.TryGetValue(def, out string saved))

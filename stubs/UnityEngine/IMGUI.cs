@@ -38,7 +38,6 @@ namespace UnityEngine
 
     public class GUIStyle
     {
-        public string name = "";
         public int fontSize = 13;
         public bool wordWrap, richText = true;
         public FontStyle fontStyle;
@@ -53,7 +52,7 @@ namespace UnityEngine
 
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; fontSize = other.fontSize; wordWrap = other.wordWrap; richText = other.richText;
+            fontSize = other.fontSize; wordWrap = other.wordWrap; richText = other.richText;
             fontStyle = other.fontStyle; alignment = other.alignment; border = other.border;
             padding = other.padding; contentOffset = other.contentOffset;
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active);
@@ -64,14 +63,14 @@ namespace UnityEngine
         private static GUIStyleState Copy(GUIStyleState s) =>
             new GUIStyleState { textColor = s.textColor, background = s.background };
 
-        public static implicit operator GUIStyle(string name) => new GUIStyle { name = name };
+        /// <summary>A style by its name in the skin; every style draws alike here.</summary>
+        public static implicit operator GUIStyle(string name) => new GUIStyle();
     }
 
     public class GUISkin : Object
     {
-        public GUIStyle window = new GUIStyle { name = "window" }, label = new GUIStyle { name = "label" },
-            button = new GUIStyle { name = "button" }, textField = new GUIStyle { name = "textfield" },
-            toggle = new GUIStyle { name = "toggle" };
+        public GUIStyle window = new GUIStyle(), label = new GUIStyle(), button = new GUIStyle(),
+            textField = new GUIStyle(), toggle = new GUIStyle();
     }
 
     public sealed class GUILayoutOption

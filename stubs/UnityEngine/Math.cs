@@ -96,19 +96,17 @@ namespace UnityEngine
         public int height { get; internal set; }
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
-        private Color[] _pixels;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color[width * height];
         }
 
+        /// <summary>Nothing is drawn here, so the pixels are only checked against the size.</summary>
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != width * height) throw new ArgumentException("SetPixels: wrong number of pixels");
-            _pixels = (Color[])colors.Clone();
         }
 
         public void Apply() { }
