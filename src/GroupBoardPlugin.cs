@@ -672,6 +672,9 @@ namespace GroupBoard
             _raw = ReadRaw(sign);
             _tasks = Parse(_raw);
             _input = "";
+            // A size still pending from an earlier window belongs to that board, not this one.
+            _shownSize = -1;
+            _shownText = -1f;
             _focusInput = true;
             _openedFrame = Time.frameCount;
             _nextRefresh = Time.time + 0.5f;

@@ -86,6 +86,17 @@ namespace GroupBoard.Tests
             Assert.Contains("scale 3.1, colliders 3.1", (w.Do("click Large"), w.Do("face")).Item2);
             Assert.Contains("[ ] Small  [ ] Medium  [x] Large", w.Do("screen"));
             Assert.Contains("scale 2.3, colliders 2.3", (w.Do("click Medium"), w.Do("face")).Item2);
+            // A change still waiting for its owner's answer doesn't show on the next board opened.
+            w.Do("peer 2 joins");
+            w.Do("peer 2 owns");
+            w.Do("peer 2 leaves");
+            w.Do("click Large");
+            w.Do("slide 1.5");
+            w.Do("key Escape");
+            w.Do("build board");
+            w.Do("use");
+            Assert.Contains("[ ] Small  [x] Medium  [ ] Large", w.Do("screen"));
+            Assert.Contains("<1.3>  130%", w.Do("screen"));
             w.Do("key Escape");
             w.Do("build sign Todo: Camp");
             w.Do("use");
