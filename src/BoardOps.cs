@@ -251,7 +251,7 @@ namespace GroupBoard
                 return Result.Done;
             }
 
-            string raw = zdo.GetString("sylero_todo", "") ?? "";
+            string raw = zdo.GetString(GroupBoardPlugin.ZdoKey, "") ?? "";
             List<GroupBoardPlugin.TaskItem> list = GroupBoardPlugin.Parse(raw);
             Result result = ApplyTo(list, op);
             // The count is taken after the change, even when the result is not Done.
@@ -263,7 +263,7 @@ namespace GroupBoard
             // written, so the sign's data is not touched.
             if (serialized == raw) return Result.NoChange;
 
-            zdo.Set("sylero_todo", serialized);
+            zdo.Set(GroupBoardPlugin.ZdoKey, serialized);
             return Result.Done;
         }
 

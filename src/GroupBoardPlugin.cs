@@ -142,7 +142,7 @@ namespace GroupBoard
                 new ConfigDescription(Mine("Text size on a Group board with a long list, until someone changes it with " +
                     "the board's Text size slider (1.3 = 130% on the slider). After that, everyone sees the size set " +
                     "on the board. A short list grows to fill the board."),
-                    new AcceptableValueRange<float>(0.7f, 2f)));
+                    new AcceptableValueRange<float>(BoardPiece.MinText, BoardPiece.MaxText)));
             Carry(Config, TextSize, "2 - Look", "Board text size");
             BoardRecipe.SettingChanged += (s, e) => ApplyRecipe();
             SynchronizationManager.OnConfigurationSynchronized += (s, e) => ApplyRecipe();
@@ -457,7 +457,7 @@ namespace GroupBoard
             ZNetView nview = NView(s.Sign);
             // An unowned board is claimed first; the last try takes the board over.
             if (takeOver || !nview.HasOwner()) nview.ClaimOwnership();
-            nview.InvokeRPC("sylero_todo_op", s.Op.ToPackage());
+            nview.InvokeRPC(BoardOps.RpcOp, s.Op.ToPackage());
         }
 
         /// <summary>An owner's note about one change: it was applied, it was already in, or this copy
@@ -658,7 +658,7 @@ namespace GroupBoard
         private void SetTextSize(float scale)
         {
             if (_sign == null || !IsBoardPiece(_sign)) return;
-            scale = Mathf.Clamp(scale, 0.7f, 2f);
+            scale = Mathf.Clamp(scale, BoardPiece.MinText, BoardPiece.MaxText);
             if (!Send(new BoardOps.Op { Kind = BoardOps.Kind.TextSize, Number = scale })) return;
             _shownText = scale;
             _shownUntil = Time.time + AnswerWait * MaxTries + 1f;
@@ -913,7 +913,7 @@ namespace GroupBoard
             {
                 // 1 is the middle size, the one a new board is built at.
                 int size = 1;
-                try { size = NView(_sign).GetZDO().GetInt("sylero_board_size", 1); }
+                try { size = NView(_sign).GetZDO().GetInt(BoardPiece.KeySize, 1); }
                 catch { }
                 if (_shownSize >= 0)
                 {
@@ -949,7 +949,7 @@ namespace GroupBoard
                 // their changes.
                 bool wasChanged = GUI.changed;
                 GUI.changed = false;
-                float raw = GUILayout.HorizontalSlider(textNow, 0.7f, 2f, GUILayout.Width(150));
+                float raw = GUILayout.HorizontalSlider(textNow, BoardPiece.MinText, BoardPiece.MaxText, GUILayout.Width(150));
                 // A click on the slider that does not move the value counts as no change.
                 bool slid = GUI.changed && Mathf.Abs(raw - textNow) > 0.0001f;
                 GUI.changed = wasChanged || GUI.changed;
@@ -966,7 +966,7 @@ namespace GroupBoard
                 if (GUILayout.Button("+", GUILayout.Width(32))) { next = Mathf.Floor(textNow * 10f + 0.001f) / 10f + 0.1f; slid = true; }
                 // Clamped to the same 0.7 to 2 range as the slider and SetTextSize, and rounded
                 // again so float error from the steps above never reaches the board.
-                next = Mathf.Clamp(Mathf.Round(next * 10f) / 10f, 0.7f, 2f);
+                next = Mathf.Clamp(Mathf.Round(next * 10f) / 10f, BoardPiece.MinText, BoardPiece.MaxText);
                 // Sends only when the value really differs from what is shown; a step that clamps
                 // back onto the same value sends nothing.
                 if (slid && Mathf.Abs(next - textNow) > 0.001f) SetTextSize(next);
