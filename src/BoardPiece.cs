@@ -170,15 +170,15 @@ namespace GroupBoard
                 return;
             }
 
-            // The owner string from IsBoard becomes the title; without one the title is "To-do".
-            GroupBoardPlugin.IsBoard(_sign, out string owner);
+            // The title from IsBoard; without one the title is "To-do".
+            GroupBoardPlugin.IsBoard(_sign, out string title);
             var all = GroupBoardPlugin.Parse(GroupBoardPlugin.ReadRaw(_sign));
             int size = _size < 0 ? 1 : _size;
 
             // Only open tasks are listed; done ones are counted at the end.
             var pending = all.Where(t => !t.Done).ToList();
             int done = all.Count - pending.Count;
-            string head = "<b>" + Safe(owner ?? "To-do") + "</b>";
+            string head = "<b>" + Safe(title ?? "To-do") + "</b>";
             if (pending.Count == 0)
                 head += "\n<size=75%>"
                     + (all.Count == 0 ? "No tasks yet" : "All done!")
@@ -229,14 +229,14 @@ namespace GroupBoard
             int lines = Lines[Mathf.Clamp(size, 0, Lines.Length - 1)];
             // The divisor allows about 2.2 extra lines for the heading and tail, with line spacing
             // of 1.18. For 8 lines on a rect 120 high: 120 / (10.2 * 1.18) ≈ 9.97 per line.
-            float height1 = Mathf.Abs(rect.height) / ((lines + 2.2f) * 1.18f);
-            float mine = height1 * CurrentText;
+            float lineSize = Mathf.Abs(rect.height) / ((lines + 2.2f) * 1.18f);
+            float baseSize = lineSize * CurrentText;
             // The cap is never below the current text scale, so the search range below is never
             // inverted.
-            float cap = height1 * Mathf.Max(MaxGrow, CurrentText);
+            float cap = lineSize * Mathf.Max(MaxGrow, CurrentText);
 
             string message = Compose(head, tasks, tasks.Count, tail);
-            float size0 = mine;
+            float fontSize = baseSize;
 
             try
             {
@@ -245,7 +245,7 @@ namespace GroupBoard
                 if (width > 0.01f && height > 0.01f)
                 {
                     // The most tasks that fit at the base size, by halving.
-                    if (!Fits(text, message, mine, width, height))
+                    if (!Fits(text, message, baseSize, width, height))
                     {
                         // The whole list already failed to fit, so the search starts at count - 1.
                         // Keep may end at 0, which leaves only the heading, "+N more" and the
@@ -255,7 +255,7 @@ namespace GroupBoard
                         {
                             // Rounding up makes every trial move a bound, so the loop ends.
                             int trial = (keep + hi + 1) / 2;
-                            if (Fits(text, Compose(head, tasks, trial, tail), mine, width, height))
+                            if (Fits(text, Compose(head, tasks, trial, tail), baseSize, width, height))
                                 keep = trial;
                             else hi = trial - 1;
                         }
@@ -265,29 +265,29 @@ namespace GroupBoard
                     // When what is left does not need the whole height, the
                     // letters grow to fill it, up to the cap; found by halving,
                     // so it never overshoots the sign.
-                    if (Fits(text, message, cap, width, height)) { size0 = cap; }
+                    if (Fits(text, message, cap, width, height)) { fontSize = cap; }
                     else
                     {
-                        float lo = mine, hi2 = cap;
+                        float lo = baseSize, hi = cap;
                         // Ten halvings narrow the range to 1/1024 of its width, and lo always
                         // fits.
                         for (int i = 0; i < 10; i++)
                         {
-                            float mid = (lo + hi2) * 0.5f;
-                            if (Fits(text, message, mid, width, height)) lo = mid; else hi2 = mid;
+                            float mid = (lo + hi) * 0.5f;
+                            if (Fits(text, message, mid, width, height)) lo = mid; else hi = mid;
                         }
-                        size0 = lo;
+                        fontSize = lo;
                     }
                 }
             }
             catch (Exception e)
             {
                 GroupBoardPlugin.Log?.LogDebug("Fitting the board text failed: " + e.Message);
-                size0 = mine;
+                fontSize = baseSize;
             }
 
             // Fits leaves the widget at its last trial size, so the chosen size is set afterwards.
-            text.fontSize = size0;
+            text.fontSize = fontSize;
             text.text = message;
 
             // What the board says about itself, to notice when the game

@@ -856,11 +856,11 @@ namespace GroupBoard
                 }
                 GUILayout.EndVertical();
                 // Up and down stay inside the ticked/open groups, like the list they're in.
-                bool barrier = i > 0 && ordered[i - 1].Done == t.Done;
-                bool barrierBelow = i < ordered.Count - 1 && ordered[i + 1].Done == t.Done;
-                GUI.enabled = barrier;
+                bool canMoveUp = i > 0 && ordered[i - 1].Done == t.Done;
+                bool canMoveDown = i < ordered.Count - 1 && ordered[i + 1].Done == t.Done;
+                GUI.enabled = canMoveUp;
                 if (GUILayout.Button("▲", GUILayout.Width(32))) MoveTask(id, -1);
-                GUI.enabled = barrierBelow;
+                GUI.enabled = canMoveDown;
                 if (GUILayout.Button("▼", GUILayout.Width(32))) MoveTask(id, 1);
                 GUI.enabled = true;
                 if (editing != id && GUILayout.Button("Edit", GUILayout.Width(56)))

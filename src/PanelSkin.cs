@@ -44,10 +44,10 @@ namespace GroupBoard
 
             // All three "on" states share one texture, so a toggled button looks the same under
             // the pointer and while pressed.
-            Texture2D green = Tex(new Color(0.50f, 0.37f, 0.16f, 1f), gold);
-            skin.button.onNormal.background = green;
-            skin.button.onHover.background = green;
-            skin.button.onActive.background = green;
+            Texture2D amber = Tex(new Color(0.50f, 0.37f, 0.16f, 1f), gold);
+            skin.button.onNormal.background = amber;
+            skin.button.onHover.background = amber;
+            skin.button.onActive.background = amber;
 
             skin.textField = new GUIStyle(skin.textField)
             { fontSize = 16, padding = new RectOffset(6, 6, 5, 5), border = new RectOffset(2, 2, 2, 2) };

@@ -84,7 +84,7 @@ namespace GroupBoard
         {
             try
             {
-                if (!GroupBoardPlugin.IsBoard(__instance, out string owner)) return;
+                if (!GroupBoardPlugin.IsBoard(__instance, out string title)) return;
 
                 // Tags are stripped so the hover shows the bare name and none of the board's
                 // markup.
@@ -97,7 +97,7 @@ namespace GroupBoard
                         + (GroupBoardPlugin.IsBoardPiece(__instance) ? "Rename board" : "Edit sign");
 
                 string line = Localization.instance.Localize(use);
-                __result = "\"" + t + "\"" + GroupBoardPlugin.HoverInfo(__instance, owner) + line;
+                __result = "\"" + t + "\"" + GroupBoardPlugin.HoverInfo(__instance, title) + line;
             }
             catch (Exception e)
             {
