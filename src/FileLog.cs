@@ -1,14 +1,4 @@
 using System;
-using System.IO;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using TMPro;
-using UnityEngine;
 
 namespace GroupBoard
 {

@@ -881,13 +881,12 @@ namespace GroupBoard
 
             GUILayout.Space(4);
             GUILayout.BeginHorizontal();
-            Event current2 = Event.current;
-            bool enter = current2.type == EventType.KeyDown
-                && (current2.keyCode == KeyCode.Return || current2.keyCode == KeyCode.KeypadEnter)
+            bool enter = current.type == EventType.KeyDown
+                && (current.keyCode == KeyCode.Return || current.keyCode == KeyCode.KeypadEnter)
                 && GUI.GetNameOfFocusedControl() == "sylero_task_input";
             // Enter is consumed before the input field draws, for the same reason as the edit
             // field's Enter above.
-            if (enter) current2.Use();
+            if (enter) current.Use();
             // The key that opened the board must not end up in the box: it stays empty
             // for the first frames after opening.
             if (Time.frameCount <= _openedFrame + 1) _input = "";

@@ -37,8 +37,7 @@ namespace GroupBoard
 
             skin.button = new GUIStyle(skin.button)
             { fontSize = 15, padding = new RectOffset(8, 8, 5, 5), border = new RectOffset(2, 2, 2, 2) };
-            Texture2D normal = Tex(new Color(0.22f, 0.19f, 0.15f, 1f), wood);
-            SetAll(skin.button, normal, cream);
+            SetAll(skin.button, Tex(new Color(0.22f, 0.19f, 0.15f, 1f), wood), cream);
             skin.button.hover.background = Tex(new Color(0.32f, 0.27f, 0.20f, 1f), gold);
             skin.button.active.background = Tex(new Color(0.15f, 0.13f, 0.10f, 1f), gold);
 
